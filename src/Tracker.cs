@@ -8,7 +8,7 @@ namespace Torritix.SupportAssist.Client.AppWire
     /// </summary>
     internal static class UiConstants
     {
-        public static string FtpServerPath { get; } = "https://downloads.example/";
+        public static string FtpServerPath { get; } = Environment.GetEnvironmentVariable("FTP_SERVER_PATH") ?? "https://downloads.example/";
 
         /// <summary>
         /// Path.Combine inserts no separator here, because the first part already ends with a

@@ -20,9 +20,8 @@ namespace Torritix.SupportAssist.Client.SecurityHelper
             }
 
             var caFile = Environment.GetEnvironmentVariable("CODE_SIGNING_CA_FILE");
-            return string.IsNullOrEmpty(caFile)
-                ? ExternalTool.Run("osslsigncode", "verify", "-in", file) == 0
-                : ExternalTool.Run("osslsigncode", "verify", "-in", file, "-CAfile", caFile) == 0;
+            string[] trust = string.IsNullOrEmpty(caFile) ? [] : ["-CAfile", caFile];
+            return ExternalTool.Run("osslsigncode", ["verify", "-in", file, .. trust]) == 0;
         }
     }
 }

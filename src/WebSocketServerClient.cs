@@ -12,6 +12,8 @@ namespace Torritix.SupportAssist.Client.AppWire
         private readonly ILogger Logger = LogManager.GetLogger(typeof(WebSocketServerClient));
         public IWebSocketClient WSClientConnection { get; set; } = new WebSocketClient.WebSocketClient();
 
+        private System.Timers.Timer timer;
+
         /// <summary>
         /// Initiate web socket request to start server
         /// </summary>
@@ -19,7 +21,11 @@ namespace Torritix.SupportAssist.Client.AppWire
         /// <returns></returns>
         public bool ConnectionSetup(string url)
         {
-            // Handlers are added on each call, so calling this twice delivers every event twice.
+            // Handlers are removed before they are added, so calling this again delivers each
+            // event once.
+            WSClientConnection.OnError -= WSClientConnection_OnError;
+            WSClientConnection.OnServerMessageReceived -= WSClientConnection_OnServerMessageReceived;
+            WSClientConnection.OnConnected -= WebSocketClient_OnConnected;
             WSClientConnection.OnError += WSClientConnection_OnError;
             WSClientConnection.OnServerMessageReceived += WSClientConnection_OnServerMessageReceived;
             WSClientConnection.OnConnected += WebSocketClient_OnConnected;
@@ -48,9 +54,9 @@ namespace Torritix.SupportAssist.Client.AppWire
         private void WebSocketClient_OnConnected(object sender, WsClientConnectionState e)
         {
             Logger.Info("WSClient : WS opened");
-            // Each connect event starts a new 25-second keep-alive timer that is never stopped or
-            // disposed, so repeated connects add more timers.
-            System.Timers.Timer timer = new System.Timers.Timer(25000);
+            // Each connect event replaces the 25-second keep-alive timer of the connect before it.
+            timer?.Dispose();
+            timer = new System.Timers.Timer(25000);
             timer.Elapsed += Timer_Elapsed;
             timer.Start();
         }

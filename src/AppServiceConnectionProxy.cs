@@ -9,7 +9,7 @@ namespace Torritix.SupportAssist.Client.AppWire
     /// <summary>
     /// Proxy class to call AppService methods and events
     /// </summary>
-    [SupportedOSPlatformAttribute("windows")]
+    [SupportedOSPlatform("windows")]
     public class AppServiceConnectionProxy : IAppServiceConnectionProxy
     {
         AppServiceConnection connection;

@@ -18,11 +18,11 @@ namespace Torritix.SupportAssist.Client.AppWire
 
             // The connection target is set only when the third argument names the UI package;
             // otherwise the proxy keeps its defaults.
-            if (args != null && args.Length > 2 && args[2].ToString().Contains("SupportAssistUI"))
+            if (args != null && args.Length > 2 && args[2].Contains(AppServiceConstants.SupportAssistUIName))
             {
-                appServiceConnectionProxy.AppServiceName = "CommunicationService";
+                appServiceConnectionProxy.AppServiceName = AppServiceConstants.CommunicationAppServiceName;
                 // This needs package identity; it throws when the process runs unpackaged.
-                appServiceConnectionProxy.PackageFamilyName = global::Windows.ApplicationModel.Package.Current.Id.FamilyName; //Set to family name of UWP package
+                appServiceConnectionProxy.PackageFamilyName = Windows.ApplicationModel.Package.Current.Id.FamilyName; //Set to family name of UWP package
             }
 
             var appWireService = new AppWireService();

@@ -48,7 +48,7 @@ namespace Torritix.SupportAssist.Client.AppWire.AutoUpgrade
             }
             else
             {
-                Logger.Error($"Error while downloading catalog");
+                Logger.Error("Error while downloading catalog");
                 return false;
             }
 
@@ -78,7 +78,7 @@ namespace Torritix.SupportAssist.Client.AppWire.AutoUpgrade
                 Logger.Debug($"Getting installed MFE details for SA Version{saVersion}");
                 var installedMfeDetails = GetInstalledMfeDetails(localState);
                 Logger.Debug($"{installedMfeDetails.Count} MFEs installed");
-                var catalogMfeDetails = GetMfeDetailsFromCatalog(tmp); ;
+                var catalogMfeDetails = GetMfeDetailsFromCatalog(tmp);
                 Logger.Debug($"Total Catalog MFE count : {catalogMfeDetails.MfeDetails.Count}");
 
                 //Check only availalble mfes and check which has higher version available
@@ -87,15 +87,15 @@ namespace Torritix.SupportAssist.Client.AppWire.AutoUpgrade
                 // strictly higher version; names that are new in the catalog are ignored.
                 foreach (var installedMfe in installedMfeDetails)
                 {
-                    var upgarde = catalogMfeDetails.MfeDetails.Where(cataglogMfe => !string.IsNullOrEmpty(cataglogMfe.MFEName) && !string.IsNullOrEmpty(installedMfe.MFEName)
-                        && cataglogMfe.MFEName == installedMfe.MFEName &&
-                                                                   IsHigherVersionAvailable(new StringBuilder(installedMfe.MFEVersion), new StringBuilder(cataglogMfe.MFEVersion))).FirstOrDefault();
-                    if (upgarde != null)
+                    var upgrade = catalogMfeDetails.MfeDetails.Where(catalogMfe => !string.IsNullOrEmpty(catalogMfe.MFEName) && !string.IsNullOrEmpty(installedMfe.MFEName)
+                        && catalogMfe.MFEName == installedMfe.MFEName &&
+                                                                   IsHigherVersionAvailable(new StringBuilder(installedMfe.MFEVersion), new StringBuilder(catalogMfe.MFEVersion))).FirstOrDefault();
+                    if (upgrade != null)
                     {
-                        toBeUpdatedMfe.Add(upgarde);
+                        toBeUpdatedMfe.Add(upgrade);
                         // The old location is recorded so it can be deleted before the new copy
                         // goes in.
-                        upgarde.ExistingLocation = installedMfe.RelativePath;
+                        upgrade.ExistingLocation = installedMfe.RelativePath;
                     }
                 }
 
@@ -121,7 +121,7 @@ namespace Torritix.SupportAssist.Client.AppWire.AutoUpgrade
                     }
                     return ExtractFilesAndReplace(tmp, localState, includeVersion);
                 }
-                Logger.Info($"No UI upgrade available");
+                Logger.Info("No UI upgrade available");
                 // Nothing to upgrade still counts as success.
                 return true;
             }
@@ -169,26 +169,26 @@ namespace Torritix.SupportAssist.Client.AppWire.AutoUpgrade
                 candidate = catalogVersion.ToString();
             }
 
-            string[] str1Values = installed.Split('.');
-            string[] str2Values = candidate.Split('.');
+            string[] installedValues = installed.Split('.');
+            string[] catalogValues = candidate.Split('.');
 
             // Parts are first compared as strings only to find the first difference, so "01" and
             // "1" count as different and then compare equal as integers, which gives false.
-            if (!string.Equals(str2Values[0], str1Values[0]))
+            if (!string.Equals(catalogValues[0], installedValues[0]))
             {
-                return Convert.ToInt32(str2Values[0]) > Convert.ToInt32(str1Values[0]);
+                return Convert.ToInt32(catalogValues[0]) > Convert.ToInt32(installedValues[0]);
             }
-            else if (!string.Equals(str2Values[1], str1Values[1]))
+            else if (!string.Equals(catalogValues[1], installedValues[1]))
             {
-                return Convert.ToInt32(str2Values[1]) > Convert.ToInt32(str1Values[1]);
+                return Convert.ToInt32(catalogValues[1]) > Convert.ToInt32(installedValues[1]);
             }
-            else if (!string.Equals(str2Values[2], str1Values[2]))
+            else if (!string.Equals(catalogValues[2], installedValues[2]))
             {
-                return Convert.ToInt32(str2Values[2]) > Convert.ToInt32(str1Values[2]);
+                return Convert.ToInt32(catalogValues[2]) > Convert.ToInt32(installedValues[2]);
             }
-            else if (!string.Equals(str2Values[3], str1Values[3]))
+            else if (!string.Equals(catalogValues[3], installedValues[3]))
             {
-                return Convert.ToInt32(str2Values[3]) > Convert.ToInt32(str1Values[3]);
+                return Convert.ToInt32(catalogValues[3]) > Convert.ToInt32(installedValues[3]);
             }
 
             // Equal versions, or a fifth part and beyond differing, are not an upgrade.
@@ -214,7 +214,7 @@ namespace Torritix.SupportAssist.Client.AppWire.AutoUpgrade
         {
             return JsonSerializer.Deserialize<List<InstalledMfeDetails>>(
                 File.ReadAllText(
-                    Path.Combine(localState, "App", UiConstants.VersionInfoFileName)), options);
+                    Path.Combine(localState, AppServiceConstants.AppFolderName, UiConstants.VersionInfoFileName)), options);
         }
 
         public static BaseMfeDetails GetMfeDetailsFromCatalog(string tmp)
@@ -300,7 +300,7 @@ namespace Torritix.SupportAssist.Client.AppWire.AutoUpgrade
                 try
                 {
                     CopyAllMfe(tmp, localState, includeVersion);
-                    Logger.Debug($"Updating version info file");
+                    Logger.Debug("Updating version info file");
                     // The version file is written only after every copy has succeeded, so it never
                     // reports a version that was not copied.
                     UpdateVersionInfoFile(localState, includeVersion);
@@ -333,7 +333,7 @@ namespace Torritix.SupportAssist.Client.AppWire.AutoUpgrade
                     matchedMfe.RelativePath = catalogueMfeDetail.RelativePath;
                 }
             }
-            File.WriteAllText(Path.Combine(localState, "App", UiConstants.VersionInfoFileName), JsonSerializer.Serialize(installedMfeDetails));
+            File.WriteAllText(Path.Combine(localState, AppServiceConstants.AppFolderName, UiConstants.VersionInfoFileName), JsonSerializer.Serialize(installedMfeDetails));
             Logger.Debug(" version info file updated");
         }
 

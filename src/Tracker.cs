@@ -14,7 +14,7 @@ namespace Torritix.SupportAssist.Client.AppWire
         /// Path.Combine inserts no separator here, because the first part already ends with a
         /// slash.
         /// </summary>
-        public static string CatalogRelativePath { get; } = Path.Combine("serviceability/catalog/", "SupportAssistAgentCatalog.cab");
+        public static string CatalogRelativePath { get; } = Path.Combine(RelativeCatalogPathToServer, CatalogCabFileName);
 
         public const string TrackerFilePath = "UIUpgradeTracker.json";
 

@@ -1,4 +1,3 @@
-using Torritix.SupportAssist.Client.AppWire.AutoUpgrade;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 
@@ -42,22 +41,22 @@ namespace Torritix.SupportAssist.Client.AppWire.Utility
         internal static void UpdateTracker(string localStatePath, bool value, bool updateLastUpgradeTime)
         {
             var filepath = Path.Combine(localStatePath, UiConstants.TrackerFilePath);
-            var trackerBuilder = new UIUpgradeTracker { IsCopyStarted = value, LastUpgradedOn = DateTime.Now };
+            var tracker = new UIUpgradeTracker { IsCopyStarted = value, LastUpgradedOn = DateTime.Now };
 
             if (File.Exists(filepath))
             {
                 // A file that holds the JSON literal null gives null here, and the assignment that
                 // follows then throws.
-                trackerBuilder = JsonSerializer.Deserialize<UIUpgradeTracker>(File.ReadAllText(filepath));
+                tracker = JsonSerializer.Deserialize<UIUpgradeTracker>(File.ReadAllText(filepath));
             }
 
-            trackerBuilder.IsCopyStarted = value;
+            tracker.IsCopyStarted = value;
             if (updateLastUpgradeTime)
             {
-                trackerBuilder.LastUpgradedOn = DateTime.Now;
+                tracker.LastUpgradedOn = DateTime.Now;
             }
 
-            File.WriteAllText(filepath, JsonSerializer.Serialize(trackerBuilder));
+            File.WriteAllText(filepath, JsonSerializer.Serialize(tracker));
         }
 
         /// <summary>

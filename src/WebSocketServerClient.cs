@@ -76,7 +76,7 @@ namespace Torritix.SupportAssist.Client.AppWire
         /// </summary>
         /// <param name="o"></param>
         /// <param name="e"></param>
-        private void SendIsAlive(object o, System.Timers.ElapsedEventArgs e)
+        private void SendIsAlive(object o, ElapsedEventArgs e)
         {
             AppWireService.SendMessageToUIAsync("IsAlive", "IsAlive");
         }
